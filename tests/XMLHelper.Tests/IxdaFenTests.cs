@@ -163,6 +163,9 @@ namespace XMLHelper.Tests
 			XmlElement second = (XmlElement)list.LastChild;
 
 			Assert.Equal("LMXMLsclib/list/item", store.GetPattern(second));
+			Assert.Equal("LMXMLsclib[1]/list[1]/item[2]", store.GetUnPattern(second));
+			Assert.Same(second, store.GetNodeByPattern(store.GetUnPattern(second)));
+			Assert.Same(list, store.GetNodeByPattern(store.GetUnPattern(list)));
 			Assert.Same(list, store.GetNodeByPattern(store.GetPattern(list)));
 
 			Assert.Equal(988, ErrOf(() => store.GetPattern(null)));

@@ -324,13 +324,13 @@ namespace IxdaFen
 			// get the name of the element
 			string keyPath = Key.Name;
 			XmlNodeList nodes;
-			int ind=0;
+			int ind=1;
 			if(Key.ParentNode!=null)
 			{
 				nodes = Key.ParentNode.SelectNodes(Key.Name);
 				if(nodes.Count==1)
 				{
-					keyPath = Key.Name+"[0]";
+					keyPath = Key.Name+"[1]";
 				}
 				else
 				{
@@ -360,11 +360,11 @@ namespace IxdaFen
 						nodes = Key.ParentNode.SelectNodes(Key.Name);
 						if(nodes.Count==1)
 						{
-							keyPath = Key.Name+"[0]/"+keyPath;
+							keyPath = Key.Name+"[1]/"+keyPath;
 						}
 						else
 						{
-							ind=0;
+							ind=1;
 							foreach(XmlNode n in nodes)
 							{
 								if(Key == n)

@@ -112,6 +112,7 @@ namespace XMLHelper.Tests
 			Assert.True(store.KeyExists("name", (XmlElement)root.FirstChild));
 			Assert.False(store.KeyExists("other", root));
 			Assert.False(store.KeyExists("settings/[["));
+			Assert.False(store.KeyExists("settings/[[", root));
 		}
 
 		[Fact]

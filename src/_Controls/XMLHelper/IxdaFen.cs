@@ -84,7 +84,7 @@ namespace IxdaFen
 				else 
 					return false;
 			}
-			catch (COMException)
+			catch (Exception)
 			{
 				return false;
 			}

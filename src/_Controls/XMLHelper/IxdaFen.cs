@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Web;
 
 namespace IxdaFen
@@ -194,7 +193,7 @@ namespace IxdaFen
 				Err e = new Err(559, "key", "Key doesn't exists "+GetPattern(MyKey));
 				throw e;
 			}
-			return(HttpUtility.UrlDecode(r.ToString()));
+			return(HttpUtility.UrlDecode(r));
 		}
 
 		public object GetKey(string patternString, XmlElement relativeKey, Type ObjType)
@@ -222,7 +221,7 @@ namespace IxdaFen
 
 			try
 			{
-				StringReader sr = new StringReader(HttpUtility.UrlDecode(r.ToString()));
+				StringReader sr = new StringReader(HttpUtility.UrlDecode(r));
 
 				System.Xml.Serialization.XmlSerializer Serializer = new System.Xml.Serialization.XmlSerializer(ObjType);
 				
@@ -255,7 +254,7 @@ namespace IxdaFen
 				Err e = new Err(559, "key", "Key doesn't exists "+GetPattern(MyKey));
 				throw e;
 			}
-			return(HttpUtility.UrlDecode(r.ToString()));
+			return(HttpUtility.UrlDecode(r));
 		}
 
 		public object GetKey(string patternString, Type ObjType)
@@ -281,7 +280,7 @@ namespace IxdaFen
 
 			try
 			{
-				StringReader sr = new StringReader(HttpUtility.UrlDecode(r.ToString()));
+				StringReader sr = new StringReader(HttpUtility.UrlDecode(r));
 
 				System.Xml.Serialization.XmlSerializer Serializer = new System.Xml.Serialization.XmlSerializer(ObjType);
 				
@@ -481,7 +480,7 @@ namespace IxdaFen
 			r = no.GetAttribute("DATA");
 
 			if(r!="")
-				res += HttpUtility.UrlDecode(r.ToString());
+				res += HttpUtility.UrlDecode(r);
 
 			for(XmlNode child = no.FirstChild;child!=null;child=child.NextSibling)
 			{
@@ -627,7 +626,7 @@ namespace IxdaFen
 			
 			string xlt = makeXLT(keys); 
 			if(xlt=="") return true;
-			if(((XmlNode)relkey).SelectSingleNode(xlt) == null)
+			if(relkey.SelectSingleNode(xlt) == null)
 				return false;
 
 			return(true);

@@ -572,7 +572,7 @@ namespace IxdaFen
 			string UrlEncodeString = "";
 			for(int i = 0; i < StringToEncode.Length; i++)
 			{
-				byte Byte = (byte)StringToEncode.ToCharArray(i, 1)[0];
+				byte Byte = (byte)StringToEncode[i];
 				
 				if ( (Byte >= 0x30 && Byte <= 0x39) || // 0-9
 					(Byte >= 0x40 && Byte <= 0x5A) || // @, A-Z
@@ -582,7 +582,7 @@ namespace IxdaFen
 					Byte == 0x2D    //  -
 					)
 				{
-					UrlEncodeString += StringToEncode.ToCharArray(i, 1)[0];
+					UrlEncodeString += StringToEncode[i];
 				}
 				else
 				{

@@ -448,17 +448,17 @@ namespace IxdaFen
 			if(newName.Length<1)
 				newName = source.Name;
 
-			XmlElement no = DSO.XMLDocument.CreateElement(newName);
+			XmlElement copy = DSO.XMLDocument.CreateElement(newName);
 			foreach(XmlNode node in source.Attributes)
 			{
-				no.SetAttribute(node.Name,node.Value);
+				copy.SetAttribute(node.Name,node.Value);
 			}
 			foreach(XmlNode node in source.ChildNodes)
 			{
 				if(node.NodeType == XmlNodeType.Element)
-					no.AppendChild(CopyXML((XmlElement)node, ""));
+					copy.AppendChild(CopyXML((XmlElement)node, ""));
 			}
-			return(no);
+			return(copy);
 		}
 
 		public string GetFullText(XmlElement RelNode, string patternString)
@@ -473,16 +473,16 @@ namespace IxdaFen
 			}
 			return(GetTextFromNode(Elem));
 		}
-		private string GetTextFromNode(XmlElement no)
+		private string GetTextFromNode(XmlElement element)
 		{
 			string r;
 			string res="";
-			r = no.GetAttribute("DATA");
+			r = element.GetAttribute("DATA");
 
 			if(r!="")
 				res += HttpUtility.UrlDecode(r);
 
-			for(XmlNode child = no.FirstChild;child!=null;child=child.NextSibling)
+			for(XmlNode child = element.FirstChild;child!=null;child=child.NextSibling)
 			{
 				res += GetTextFromNode((XmlElement)child);
 			}
